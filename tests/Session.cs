@@ -16,7 +16,7 @@ sealed class Session : IDisposable {
     public readonly Process Process;
     readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
-    public Session(string job = null, string logPath = null) : this(new[] { "node", Programs.Daemon }, job, logPath) { }
+    public Session(string job = null) : this(new[] { "node", Programs.Daemon }, job, null) { }
 
     // launcher: the daemon's start before its arguments SUPERVISOR JOB LOG.
     public Session(string[] launcher, string job, string logPath) {

@@ -59,7 +59,7 @@ server.listen(pipe, () => {
     rmSync(pipe, { force: true });
     process.exit(1);
   });
-  child.on('exit', (code, signal) => {
+  child.on('exit', (code) => {
     const done = () => {
       rmSync(pipe, { force: true });
       process.exit(code ?? 1);
