@@ -221,21 +221,21 @@ BOOL GetProcessTimes(HANDLE process, int64_t *creation, int64_t *exit, int64_t *
                      int64_t *user) {
     char line[1024];
     unsigned long long start = 0, boot = 0;
-    FILE *stat = fopen("/proc/self/stat", "r");
-    if (!stat) return fail(ERROR_ACCESS_DENIED);
-    size_t length = fread(line, 1, sizeof line - 1, stat);
-    fclose(stat);
+    FILE *file = fopen("/proc/self/stat", "r");
+    if (!file) return fail(ERROR_ACCESS_DENIED);
+    size_t length = fread(line, 1, sizeof line - 1, file);
+    fclose(file);
     line[length] = 0;
     /* The start time is field 22; the fields from the third on follow the command's ')'. */
     char *field = strrchr(line, ')');
     for (int i = 2; field && i < 22; i++) field = strchr(field + 1, ' ');
     if (!field) return fail(ERROR_GEN_FAILURE);
     start = strtoull(field + 1, NULL, 10);
-    stat = fopen("/proc/stat", "r");
-    if (!stat) return fail(ERROR_ACCESS_DENIED);
-    while (fgets(line, sizeof line, stat))
+    file = fopen("/proc/stat", "r");
+    if (!file) return fail(ERROR_ACCESS_DENIED);
+    while (fgets(line, sizeof line, file))
         if (sscanf(line, "btime %llu", &boot) == 1) break;
-    fclose(stat);
+    fclose(file);
     long ticks = sysconf(_SC_CLK_TCK);
     *creation = (int64_t) (boot * 10000000ULL + start * 10000000ULL / ticks + 116444736000000000ULL);
     *exit = *kernel = *user = 0;
@@ -308,10 +308,10 @@ BOOL QueryInformationJobObject(HANDLE handle, int kind, struct accounting *info,
         char path[300], line[1024], state;
         int group;
         snprintf(path, sizeof path, "/proc/%s/stat", entry->d_name);
-        FILE *stat = fopen(path, "r");
-        if (!stat) continue;
-        size_t length = fread(line, 1, sizeof line - 1, stat);
-        fclose(stat);
+        FILE *file = fopen(path, "r");
+        if (!file) continue;
+        size_t length = fread(line, 1, sizeof line - 1, file);
+        fclose(file);
         line[length] = 0;
         char *fields = strrchr(line, ')');
         if (fields && sscanf(fields + 1, " %c %*d %d", &state, &group) == 2 &&
