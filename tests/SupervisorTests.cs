@@ -99,11 +99,18 @@ public class SupervisorTests {
             Assert.Equal("provider-exit 0 -", session.Expect("provider-exit"));
             session.Send("probe n3\n");
             Assert.Equal("live n3", session.Expect("live"));
-            session.Send("kill n4\nprobe n5\nreap n6\nkill n7\n");
+            session.Send("kill n4\n");
             Assert.Equal("sent kill n4", session.Expect("sent"));
-            Assert.Equal("empty n5", session.Expect("empty"));
-            Assert.Equal("reaped n6", session.Expect("reaped"));
-            Assert.Equal("refused kill n7 reaped", session.Expect("refused"));
+            // The kill only starts termination, as on Windows, so the job is probed until it is empty.
+            var probe = "";
+            for (var n = 5; n < 500 && !probe.StartsWith("empty"); n++) {
+                session.Send("probe n" + n + "\n");
+                probe = session.Expect("");
+            }
+            Assert.StartsWith("empty", probe);
+            session.Send("reap r1\nkill k1\n");
+            Assert.Equal("reaped r1", session.Expect("reaped"));
+            Assert.Equal("refused kill k1 reaped", session.Expect("refused"));
             Directory.Delete(folder, true);
         }
         using var running = new Session();
