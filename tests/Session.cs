@@ -10,8 +10,8 @@ using Xunit;
 // The daemon stand-in driving the built supervisor, as the README starts it: commands are written
 // to its input, and the lines of its output are read as they come.
 sealed class Session : IDisposable {
-    public readonly string Job = "test-" + Guid.NewGuid().ToString("N");
-    public readonly string LogPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
+    public readonly string Job;
+    public readonly string LogPath;
     public readonly List<string> Output = new List<string>();
     public readonly Process Process;
     readonly BlockingCollection<string> lines = new BlockingCollection<string>();
@@ -20,8 +20,8 @@ sealed class Session : IDisposable {
 
     // launcher: the daemon's start before its arguments SUPERVISOR JOB LOG.
     public Session(string[] launcher, string job, string logPath) {
-        Job = job ?? Job;
-        LogPath = logPath ?? LogPath;
+        Job = job ?? "test-" + Guid.NewGuid().ToString("N");
+        LogPath = logPath ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
         var start = new ProcessStartInfo(launcher[0], launcher.Skip(1).Append(Programs.Supervisor).Append(Job).Append(LogPath)) {
             RedirectStandardInput = true, RedirectStandardOutput = true };
         Process = Process.Start(start);
