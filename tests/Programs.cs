@@ -7,8 +7,8 @@ static class Programs {
     public static readonly string Root = FindRoot(AppContext.BaseDirectory);
     // The programs are built in the same configuration as the tests: bin/Debug/net10.0/ and so on.
     static readonly string Output = Path.GetRelativePath(Path.Combine(Root, "tests"), AppContext.BaseDirectory);
-    public static readonly string Cli = Path.Combine(Root, "002_part", Output, "cyvatec");
-    public static readonly string Supervisor = Path.Combine(Root, "001_part", Output, "CyvatecSupervisor");
+    public static readonly string Cli = Path.Combine(Root, "CyvatecCli", Output, "cyvatec");
+    public static readonly string Supervisor = Path.Combine(Root, "CyvatecSupervisor", Output, "CyvatecSupervisor");
     public static readonly string Daemon = Path.Combine(Root, "stubs", "resources", "daemon", "bin", "cyvatec.mjs");
 
     static string FindRoot(string folder) =>

@@ -1,6 +1,6 @@
 /* Stand-in for the Windows API (kernel32.dll) that CyvatecSupervisor calls, for Linux.
  *
- * Built by 001_part/CyvatecSupervisor.csproj into the supervisor's output folder as
+ * Built by CyvatecSupervisor/CyvatecSupervisor.csproj into the supervisor's output folder as
  * libkernel32.dll.so, the name under which .NET on Linux looks for [DllImport("kernel32.dll")]. It
  * exports the entry points that the supervisor declares, by the names that it declares, and does
  * their work with Linux calls. Strings arrive as UTF-16. A failed call sets errno to the Win32 error
