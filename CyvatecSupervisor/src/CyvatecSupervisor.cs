@@ -683,7 +683,7 @@ public static class CyvatecSupervisor {
         if (!created) Finish(CODE_NEVER_LAUNCHED);
         // TerminateJobObject only starts termination, so the job is polled every 10 ms until no
         // process remains. The loop leaves only through Finish.
-        if (!TerminateJobObject(job, 1))
+        if (!TerminateJobObject(job, CODE_INTERNAL))
             Log("daemon-death TerminateJobObject: " + Marshal.GetLastWin32Error());
         while (true) {
             Accounting info;
