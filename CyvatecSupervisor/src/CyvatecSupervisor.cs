@@ -532,8 +532,7 @@ public static class CyvatecSupervisor {
 
         // Provider console handles are made inheritable, and the child's
         // handle list is EXACTLY the standard-input/output/error trio.
-        IntPtr[] trio = slots;
-        foreach (IntPtr h in trio)
+        foreach (IntPtr h in slots)
             if (!SetHandleInformation(h, 0x1 /* HANDLE_FLAG_INHERIT */, 0x1))
                 LaunchFailed(nonce, Marshal.GetLastWin32Error());
 
@@ -546,7 +545,7 @@ public static class CyvatecSupervisor {
             LaunchFailed(nonce, Marshal.GetLastWin32Error());
 
         IntPtr handles = Marshal.AllocHGlobal(IntPtr.Size * 3);
-        for (int i = 0; i < 3; i++) Marshal.WriteIntPtr(handles, i * IntPtr.Size, trio[i]);
+        for (int i = 0; i < 3; i++) Marshal.WriteIntPtr(handles, i * IntPtr.Size, slots[i]);
         // Only listed handles are inherited, even though CreateProcess is called with inheritance
         // on, so the control pipe and the job handle are not passed on. Each listed handle must
         // already be inheritable, which the step above ensures.
@@ -575,9 +574,9 @@ public static class CyvatecSupervisor {
         StartupEx startup = new StartupEx();
         startup.startup.size = (uint) Marshal.SizeOf(typeof(StartupEx));
         startup.startup.flags = STARTF_USESTDHANDLES;
-        startup.startup.input = trio[0];
-        startup.startup.output = trio[1];
-        startup.startup.error = trio[2];
+        startup.startup.input = slots[0];
+        startup.startup.output = slots[1];
+        startup.startup.error = slots[2];
         startup.attributes = list;
 
         ProcessInfo process;
@@ -612,7 +611,7 @@ public static class CyvatecSupervisor {
         // inherited. A failed close is logged with its descriptor, because
         // a supervisor that dies silently is otherwise hard to trace.
         for (int i = 0; i < 3; i++)
-            if (!CloseHandle(trio[i]))
+            if (!CloseHandle(slots[i]))
                 Log("close of provider descriptor " + (3 + i) + " failed: " +
                     Marshal.GetLastWin32Error());
 
