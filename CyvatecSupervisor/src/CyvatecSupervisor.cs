@@ -715,15 +715,15 @@ public static class CyvatecSupervisor {
         public string ReadLine() {
             // A line longer than 4096 bytes is a malformed stream and is
             // treated as EOF.
-            MemoryStream after = new MemoryStream();
+            MemoryStream line = new MemoryStream();
             while (true) {
                 if (position == length && !Fill()) return null;
                 byte b = buffer[position++];
-                if (b == 0x0A) return Encoding.ASCII.GetString(after.ToArray());
+                if (b == 0x0A) return Encoding.ASCII.GetString(line.ToArray());
                 // Up to 4096 bytes before the LF are accepted. The 4097th non-LF byte makes the
                 // read return null, which callers treat as EOF.
-                if (after.Length >= 4096) return null;
-                after.WriteByte(b);
+                if (line.Length >= 4096) return null;
+                line.WriteByte(b);
             }
         }
         public byte[] ReadBytes(int count) {
