@@ -61,10 +61,6 @@ public static class CyvatecSupervisor {
     // Frame-size ceilings. An elevated supervisor refuses, rather than
     // allocating, an impossible advertised field or count.
     const int MAX_FIELD = 16 << 20;
-    /// <summary>
-    /// MAX_FIELD, 16 &lt;&lt; 20, is 16777216 bytes per frame; MAX_COUNT, 1 &lt;&lt; 16, is 65536
-    /// frames in one count.
-    /// </summary>
     const int MAX_COUNT = 1 << 16;
 
     static Stream pipe;
