@@ -284,7 +284,7 @@ public static class CyvatecSupervisor {
     }
 
     // A bounded decimal field: non-empty, ASCII digits only, at most `max`.
-    // Rejects the empty field int.Parse silently accepts, and the hostile
+    // Rejects the signs and spaces that long.Parse accepts, and the hostile
     // counts a hand-edited daemon state could otherwise express.
     static bool ParseCount(string line, int max, out int value) {
         value = 0;
